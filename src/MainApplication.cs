@@ -1,0 +1,64 @@
+using Android.App;
+using Android.Runtime;
+using System;
+using Plugin.CurrentActivity;
+
+namespace TALVORIO.Droid
+{
+    [Application]
+    public class MainApplication : Application, Application.IActivityLifecycleCallbacks
+    {
+        public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer)
+        {
+        }
+
+        public override void OnCreate()
+        {
+            base.OnCreate();
+
+            RegisterActivityLifecycleCallbacks(this);
+        }
+
+        public override void OnTerminate()
+        {
+            base.OnTerminate();
+
+            UnregisterActivityLifecycleCallbacks(this);
+        }
+
+        public void OnActivityCreated(Activity activity, Android.OS.Bundle savedInstanceState)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivityDestroyed(Activity activity)
+        {
+
+        }
+
+        public void OnActivityPaused(Activity activity)
+        {
+
+        }
+
+        public void OnActivityResumed(Activity activity)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivitySaveInstanceState(Activity activity, Android.OS.Bundle outState)
+        {
+
+        }
+
+        public void OnActivityStarted(Activity activity)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivityStopped(Activity activity)
+        {
+
+        }
+    }
+}
