@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -48,7 +49,7 @@ public class JobTests : IDisposable
     static async Task<int> Owned()
     {
         await CrossInAppBilling.Current.ConnectAsync();
-        return System.Linq.Enumerable.Count(await CrossInAppBilling.Current.GetPurchasesAsync(ItemType.InAppPurchase));
+        return (await CrossInAppBilling.Current.GetPurchasesAsync(ItemType.InAppPurchase)).Count();
     }
 
     [Theory]

@@ -1,7 +1,6 @@
 // Stand-in for Android's WebView: pages and the resources that they name are fetched with .NET's WebClient,
 // as the app fetches its own, and each step is reported to the WebViewClient. Each page shown prints a line.
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using Android.Graphics;
 using Android.OS;
