@@ -32,7 +32,8 @@ namespace Android.Content
     {
         internal static readonly string Root = AppContext.BaseDirectory;
         public AssetManager Assets { get; } = new AssetManager();
-        public string PackageName => XDocument.Load(Path.Combine(Root, "Properties", "AndroidManifest.xml")).Root.Attribute("package").Value;
+        static readonly string Package = XDocument.Load(Path.Combine(Root, "Properties", "AndroidManifest.xml")).Root.Attribute("package").Value;
+        public string PackageName => Package;
         public Java.IO.File CacheDir => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), PackageName, "cache")).FullName);
         public void StartActivity(Type type) => Android.App.Activity.Launch(type, null);
     }
@@ -175,6 +176,7 @@ namespace Android.App
         public void SetContentView(int layoutResID)
         {
             Type Resource(string kind) => GetType().Assembly.GetTypes().First(t => t.FullName.EndsWith(".Resource+" + kind));
+            var ids = Resource("Id");
             var name = Resource("Layout").GetFields().First(f => (int)f.GetValue(null) == layoutResID).Name;
             XNamespace android = "http://schemas.android.com/apk/res/android";
             foreach (var element in XDocument.Load(Path.Combine(Root, "Resources", "layout", name + ".axml")).Descendants())
@@ -183,7 +185,7 @@ namespace Android.App
                 if (id == null) continue;
                 View view = element.Name.LocalName switch { "WebView" => new WebView(), "ProgressBar" => new ProgressBar(), "TextView" => new TextView(), _ => new View() };
                 view.Context = this;
-                views[(int)Resource("Id").GetField(id.Substring("@+id/".Length)).GetValue(null)] = view;
+                views[(int)ids.GetField(id.Substring("@+id/".Length)).GetValue(null)] = view;
             }
         }
     }

@@ -136,7 +136,7 @@ namespace Android.Webkit
             if (response != null) return Read(response.Data);
             if (url.StartsWith(AssetPrefix)) return Read(Context.Assets.Open(url.Substring(AssetPrefix.Length)));
             using var web = new WebClient();
-            web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+            if (postData != null) web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
             try { return postData == null ? web.DownloadData(url) : web.UploadData(url, postData); }
             catch (WebException e) when (e.Response != null) { return Read(e.Response.GetResponseStream()); }
         }
