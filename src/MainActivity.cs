@@ -36,7 +36,13 @@ namespace TALVORIO.Droid
                         var data = string.Empty;
                         var url = mainUrl + "/Home/GetURL";
                         wb.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                        _url = wb.UploadString(url, data);
+                        try
+                        {
+                            _url = wb.UploadString(url, data);
+                        }
+                        catch (System.Net.WebException)
+                        {
+                        }
                     }
                 }
 

@@ -64,6 +64,14 @@ public class JobTests : IDisposable
     }
 
     [Fact]
+    public async Task StartWithTheSiteUnreachableTakesTheBackupAddress()
+    {
+        await site.StopAsync();
+        Assert.Equal("file:///android_asset/errorpage.html", Start().Url);
+        Assert.Equal("http://game.game-site.example", MainActivity.url);
+    }
+
+    [Fact]
     public void BackShowsThePreviousPageAndTheLoadingPageOnlyOnce()
     {
         var view = Start();
