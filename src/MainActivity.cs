@@ -225,7 +225,7 @@ namespace TALVORIO.Droid
             public override WebResourceResponse ShouldInterceptRequest(WebView view, IWebResourceRequest request)
             {
                 var url = request.Url;
-                var et = MainActivity.url + url.Path;
+                var et = url.Scheme + "://" + url.Authority + url.Path;
 
                 if (url.Path != null)
                 {
@@ -245,10 +245,11 @@ namespace TALVORIO.Droid
                                 }
                                 return null;
                             }
-                            var absolutePath = view.Context.CacheDir.AbsolutePath + @"/" + url.LastPathSegment;
+                            var absolutePath = view.Context.CacheDir.AbsolutePath + @"/" + url.Authority + url.Path;
                             var clientFile = new FileInfo(absolutePath);
                             if (!clientFile.Exists)
                             {
+                                clientFile.Directory.Create();
                                 using (var webClient = new System.Net.WebClient())
                                 {
                                     var imageBytes = webClient.DownloadData(et);

@@ -112,7 +112,7 @@ public class JobTests : IDisposable
     public async Task ImagesAreDownloadedOnceIntoTheCacheThenServedFromIt()
     {
         var view = Start();
-        var cached = Path.Combine(view.Context.CacheDir.AbsolutePath, "coin.png");
+        var cached = Path.Combine(view.Context.CacheDir.AbsolutePath, "play.game-site.example/images/coin.png");
         File.Delete(cached);
         var request = new WebResourceRequest(Game + "/images/coin.png");
         Assert.Equal("image/png", client.ShouldInterceptRequest(view, request).MimeType);

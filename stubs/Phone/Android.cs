@@ -67,8 +67,9 @@ namespace Android.Net
     {
         readonly System.Uri uri;
         public Uri(string uriString) => uri = new System.Uri(uriString);
+        public string Scheme => uri.Scheme;
+        public string Authority => uri.Authority;
         public string Path => uri.AbsolutePath;
-        public string LastPathSegment => uri.Segments.Last().TrimEnd('/');
     }
 }
 
