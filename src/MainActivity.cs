@@ -74,8 +74,8 @@ namespace TALVORIO.Droid
             Progress = FindViewById<Android.Widget.ProgressBar>(Resource.Id.progressBar1);
             TextView = FindViewById<Android.Widget.TextView>(Resource.Id.textView1);
             var webview = FindViewById<Android.Webkit.WebView>(Resource.Id.webView1);
-            var chromeClient = new DWebViewClient();
-            webview.SetWebViewClient(chromeClient);
+            var webViewClient = new DWebViewClient();
+            webview.SetWebViewClient(webViewClient);
             webview.Settings.MediaPlaybackRequiresUserGesture = false;
             webview.Settings.JavaScriptEnabled = true;
             webview.Settings.JavaScriptCanOpenWindowsAutomatically = true;            
@@ -202,14 +202,14 @@ namespace TALVORIO.Droid
 
         public class DWebViewClient : WebViewClient
         {
-            string[] imageExtensions = new string[] { "jpg", "jpeg", "png", "gif", "mp4" };
+            string[] mediaExtensions = new string[] { "jpg", "jpeg", "png", "gif", "mp4" };
 
-            private bool isImage(string url, out string ext)
+            private bool isMedia(string url, out string ext)
             {
                 ext = string.Empty;
                 if (!string.IsNullOrWhiteSpace(url))
                 {
-                    foreach (var s in imageExtensions)
+                    foreach (var s in mediaExtensions)
                     {
                         if (url.ToLower().EndsWith(s))
                         {
@@ -225,18 +225,18 @@ namespace TALVORIO.Droid
             public override WebResourceResponse ShouldInterceptRequest(WebView view, IWebResourceRequest request)
             {
                 var url = request.Url;
-                var et = url.Scheme + "://" + url.Authority + url.Path;
+                var address = url.Scheme + "://" + url.Authority + url.Path;
 
                 if (url.Path != null)
                 {
                     try
                     {
                         string ext = string.Empty;
-                        if (isImage(et, out ext))
+                        if (isMedia(address, out ext))
                         {
                             if (ext == "mp4")
                             {
-                                var fileName = et.Substring(et.LastIndexOf('/') + 1, et.Length - (et.LastIndexOf('/') + 1));
+                                var fileName = address.Substring(address.LastIndexOf('/') + 1, address.Length - (address.LastIndexOf('/') + 1));
                                 var am = MainActivity._assets;
                                 if (am.List("").Contains(fileName))
                                 {
@@ -252,14 +252,14 @@ namespace TALVORIO.Droid
                                 clientFile.Directory.Create();
                                 using (var webClient = new System.Net.WebClient())
                                 {
-                                    var imageBytes = webClient.DownloadData(et);
-                                    using (var sourceStream = new FileStream(absolutePath, FileMode.Create, FileAccess.Write))
+                                    var imageBytes = webClient.DownloadData(address);
+                                    using (var fileStream = new FileStream(absolutePath, FileMode.Create, FileAccess.Write))
                                     {
-                                        sourceStream.Write(imageBytes, 0, imageBytes.Length);
+                                        fileStream.Write(imageBytes, 0, imageBytes.Length);
                                     }
                                 }
                             }
-                            var stream2 = File.OpenRead(@"" + absolutePath);
+                            var imageStream = File.OpenRead(@"" + absolutePath);
                             var type = "image/jpeg";
                             var encoding = "UTF-8";
                             switch (ext)
@@ -276,7 +276,7 @@ namespace TALVORIO.Droid
                                 default:
                                     break;
                             }
-                            return new WebResourceResponse(type, encoding, stream2);
+                            return new WebResourceResponse(type, encoding, imageStream);
                         }
                     }
                     catch (Exception ex)
