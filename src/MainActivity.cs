@@ -158,19 +158,16 @@ namespace TALVORIO.Droid
             InAppBillingPurchase purchase = null;
             try
             {
-                var productId = sku;
-
                 var connected = await CrossInAppBilling.Current.ConnectAsync();
                 if (connected)
                 {
-                    purchase = await CrossInAppBilling.Current.PurchaseAsync(productId, ItemType.InAppPurchase, "bunkapppayload" + DateTime.Now.ToFileTime().ToString());
+                    purchase = await CrossInAppBilling.Current.PurchaseAsync(sku, ItemType.InAppPurchase, "bunkapppayload" + DateTime.Now.ToFileTime().ToString());
 
                     // Purchased:
                     if (purchase != null)
                     {
                         var id = purchase.Id;
                         var token = purchase.PurchaseToken;
-                        var state = purchase.State;
                         var deviceOS = "Android";
                         var postUrl = url + "/Shop/ConfirmCoinPurchase";
                         var postData = "id=0&purchaseId=" + id + "&SKU=" + sku + "&token=" + token + "&deviceOS=" + deviceOS;
@@ -192,9 +189,8 @@ namespace TALVORIO.Droid
                         await CrossInAppBilling.Current.ConsumePurchaseAsync(purchase.ProductId, purchase.PurchaseToken);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var b = ex.ToString();
                 }
                 await CrossInAppBilling.Current.DisconnectAsync();
             }
@@ -236,7 +232,7 @@ namespace TALVORIO.Droid
                         {
                             if (ext == "mp4")
                             {
-                                var fileName = address.Substring(address.LastIndexOf('/') + 1, address.Length - (address.LastIndexOf('/') + 1));
+                                var fileName = address.Substring(address.LastIndexOf('/') + 1);
                                 var am = MainActivity._assets;
                                 if (am.List("").Contains(fileName))
                                 {
@@ -259,7 +255,7 @@ namespace TALVORIO.Droid
                                     }
                                 }
                             }
-                            var imageStream = File.OpenRead(@"" + absolutePath);
+                            var imageStream = File.OpenRead(absolutePath);
                             var type = "image/jpeg";
                             var encoding = "UTF-8";
                             switch (ext)
@@ -279,7 +275,7 @@ namespace TALVORIO.Droid
                             return new WebResourceResponse(type, encoding, imageStream);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }
@@ -292,7 +288,7 @@ namespace TALVORIO.Droid
                 try
                 {
                     var u = new Java.Net.URL(url);
-                    var conn = ((Java.Net.HttpURLConnection)u.OpenConnection());
+                    var conn = u.OpenConnection();
                     var cs = Android.Webkit.CookieManager.Instance.GetCookie(url);
                     conn.SetRequestProperty("Cookie", cs);
                     return new Android.Webkit.WebResourceResponse(
@@ -300,7 +296,7 @@ namespace TALVORIO.Droid
                         webResourceResponse.Encoding,
                         conn.InputStream);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
                 return null;
@@ -315,7 +311,7 @@ namespace TALVORIO.Droid
             {
                 if (url.ToUpper().Contains("?SKU="))
                 {
-                    var sku = url.Substring(url.LastIndexOf('=') + 1, url.Length - (url.LastIndexOf('=') + 1));
+                    var sku = url.Substring(url.LastIndexOf('=') + 1);
 
                     MainActivity.Purchase(view, sku);
                 }

@@ -207,14 +207,14 @@ namespace Java.Net
     {
         readonly string spec;
         public URL(string spec) => this.spec = spec;
-        public HttpURLConnection OpenConnection() => new HttpURLConnection(spec);
+        public URLConnection OpenConnection() => new URLConnection(spec);
     }
 
-    public class HttpURLConnection
+    public class URLConnection
     {
         readonly WebClient web = new();
         readonly string url;
-        internal HttpURLConnection(string url) => this.url = url;
+        internal URLConnection(string url) => this.url = url;
         public void SetRequestProperty(string key, string value) => web.Headers[key] = value;
         public Stream InputStream => web.OpenRead(url);
     }

@@ -14,7 +14,6 @@ namespace Plugin.CurrentActivity
 namespace Plugin.InAppBilling.Abstractions
 {
     public enum ItemType { InAppPurchase }
-    public enum PurchaseState { Purchased }
     public enum ConsumptionState { NoYetConsumed, Consumed }
 
     public class InAppBillingPurchase
@@ -22,7 +21,6 @@ namespace Plugin.InAppBilling.Abstractions
         public string Id { get; set; }
         public string ProductId { get; set; }
         public string PurchaseToken { get; set; }
-        public PurchaseState State { get; set; }
         public ConsumptionState ConsumptionState { get; set; }
     }
 }
